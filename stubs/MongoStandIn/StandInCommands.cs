@@ -86,7 +86,11 @@ internal sealed class StandInCommands
         var batch = new BsonArray(found.Select(d =>
         {
             var copy = d.DeepClone().AsBsonDocument;
-            excluded.Select(p => p.Name).ToList().ForEach(f => copy.Remove(f));
+            foreach (var field in excluded.Names)
+            {
+                copy.Remove(field);
+            }
+
             return copy;
         }));
         return new BsonDocument
@@ -110,7 +114,7 @@ internal sealed class StandInCommands
     private BsonDocument Update(string db, BsonDocument command)
     {
         var collection = Collection(db, command["update"].AsString);
-        var (n, modified, upserted) = (0, 0, new BsonArray());
+        var (n, upserted) = (0, new BsonArray());
         foreach (var (update, index) in command["updates"].AsBsonArray.Select((u, i) => (u.AsBsonDocument, i)))
         {
             var filter = update["q"].AsBsonDocument;
@@ -133,10 +137,10 @@ internal sealed class StandInCommands
                 collection[collection.IndexOf(document)] = Apply(document, change);
             }
 
-            (n, modified) = (n + matched.Count, modified + matched.Count);
+            n += matched.Count;
         }
 
-        var answer = new BsonDocument { ["n"] = n + upserted.Count, ["nModified"] = modified, ["ok"] = 1.0 };
+        var answer = new BsonDocument { ["n"] = n + upserted.Count, ["nModified"] = n, ["ok"] = 1.0 };
         return upserted.Count > 0 ? answer.Add("upserted", upserted) : answer;
     }
 
@@ -151,7 +155,7 @@ internal sealed class StandInCommands
         {
             foreach (var field in fields)
             {
-                var current = document.GetValue(field.Name, BsonNull.Value);
+                var current = Value(document, field.Name);
                 document[field.Name] = op switch
                 {
                     "$inc" when current.IsBsonNull => field.Value,
@@ -222,7 +226,7 @@ internal sealed class StandInCommands
         if (_expiry.TryGetValue(ns, out var ttl))
         {
             var cutoff = DateTime.UtcNow.AddSeconds(-ttl.Seconds);
-            documents.RemoveAll(d => d.GetValue(ttl.Field, BsonNull.Value) is BsonDateTime at && at.ToUniversalTime() < cutoff);
+            documents.RemoveAll(d => Value(d, ttl.Field) is BsonDateTime at && at.ToUniversalTime() < cutoff);
         }
 
         return documents;

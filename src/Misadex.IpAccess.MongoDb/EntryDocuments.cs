@@ -31,7 +31,7 @@ internal static class EntryDocuments
                 CreatedBy = Text(d, CreatedByElement),
                 Created = d.GetValue(CreatedElement, BsonNull.Value) switch
                 {
-                    BsonDateTime when true => d[CreatedElement].ToUniversalTime(),
+                    BsonDateTime => d[CreatedElement].ToUniversalTime(),
                     _ => default,
                 },
             })

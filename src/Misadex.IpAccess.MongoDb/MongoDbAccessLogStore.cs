@@ -119,7 +119,7 @@ internal sealed class MongoDbAccessLogStore : IAccessLogStore
         return documents.Select(d => new PrivateRelayDay
         {
             Day = d["_id"].AsString,
-            Requests = d.GetValue(RequestsElement, (BsonValue)0L).ToInt64(),
+            Requests = d.GetValue(RequestsElement, 0L).ToInt64(),
             Addresses = d.GetValue(AddressesElement, new BsonArray()).AsBsonArray
                 .Select(a => a.AsString).ToList(),
         }).ToList();

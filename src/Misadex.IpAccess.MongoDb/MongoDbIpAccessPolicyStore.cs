@@ -53,7 +53,7 @@ internal sealed class MongoDbIpAccessPolicyStore : IIpAccessPolicyStore
             ["GeoFencingEnabled"] = policy.GeoFencingEnabled,
             ["AllowedCountries"] = new BsonArray(policy.AllowedCountries),
             ["AllowedAddresses"] = EntryDocuments.ToArray(policy.AllowedAddresses),
-            ["PathAddresses"] = new BsonArray(policy.PathAddresses.Select(p => (BsonValue)new BsonDocument
+            ["PathAddresses"] = new BsonArray(policy.PathAddresses.Select(p => new BsonDocument
             {
                 // Paths are stored as an array of documents rather than as field names, so any
                 // path text can be kept as plain data.

@@ -1,4 +1,3 @@
-using Misadex.IpAccess.Policy;
 using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Driver;
 

@@ -1,4 +1,3 @@
-using Misadex.IpAccess;
 using MongoDB.Bson;
 using MongoDB.Driver;
 

@@ -31,7 +31,7 @@ internal static class EntryDocuments
                 CreatedBy = Text(d, CreatedByElement),
                 Created = d.GetValue(CreatedElement, BsonNull.Value) switch
                 {
-                    BsonDateTime => d[CreatedElement].ToUniversalTime(),
+                    BsonDateTime created => created.ToUniversalTime(),
                     _ => default,
                 },
             })
